@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Reflection;
+
+namespace solbeBex.Service.Workflow.Linq.jProperty
+{
+    public static class jExpressionPropertyHelper
+    {
+        public static object GetValue(object entity, LambdaExpression lambdaExpression)
+        {
+            if (!_delegateCashe.ContainsKey(lambdaExpression)) { _delegateCashe.Add(lambdaExpression, lambdaExpression.Compile()); }
+            var del = _delegateCashe[lambdaExpression];
+            var obj = del.DynamicInvoke(entity);
+            return obj;
+        }
+
+        public static jExpressionPropertyAttribute GetjExpressionPropertyAttribute(MemberInfo memberInfo)
+        {
+            var attributes = memberInfo.GetCustomAttributes(typeof (jExpressionPropertyAttribute), true);
+            if (attributes.Length == 0) return null;
+
+            var attribute = (jExpressionPropertyAttribute)attributes[0];
+            return attribute;
+        }
+
+        public static LambdaExpression GetLambdaExpressionFromjProperty(MemberInfo memberInfo)
+        {
+            var type = memberInfo.DeclaringType;
+            var filedName = string.Format("{0}Expression", memberInfo.Name);
+            var field = type.GetField(filedName, BindingFlags.Public | BindingFlags.Static);
+            return (LambdaExpression) field.GetValue(null);
+        }
+
+        private static readonly Dictionary<LambdaExpression, Delegate> _delegateCashe = new Dictionary<LambdaExpression, Delegate>();
+    }
+}
