@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel.DomainServices.Server;
+using solbeBex.Client.Utility;
 using solbeBex.Service.Data;
 using solbeBex.Service.Workflow.Linq.jProperty;
 using Attribute = System.Attribute;

@@ -15,7 +15,7 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
             return obj;
         }
 
-        public static jExpressionPropertyAttribute GetjExpressionPropertyAttribute(MemberInfo memberInfo)
+        public static jExpressionPropertyAttribute GetjExpressionPropertyAttribute(this MemberInfo memberInfo)
         {
             var attributes = memberInfo.GetCustomAttributes(typeof (jExpressionPropertyAttribute), true);
             if (attributes.Length == 0) return null;
@@ -24,7 +24,7 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
             return attribute;
         }
 
-        public static LambdaExpression GetLambdaExpressionFromjProperty(MemberInfo memberInfo)
+        public static LambdaExpression GetLambdaExpressionFromjProperty(this MemberInfo memberInfo)
         {
             var type = memberInfo.DeclaringType;
             var filedName = string.Format("{0}Expression", memberInfo.Name);
