@@ -2,6 +2,7 @@
 // which can't run here: at start what Global.asax does, then each line on standard input,
 // "Operation arg1 arg2 ...", is one request to the service, with the cookies that earlier responses set.
 using System;
+using System.Configuration;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
@@ -27,7 +28,10 @@ namespace solbeBex.Service.Host
             // System.Web needs these before an HttpContext is built outside ASP.NET.
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            jDatabaseSecurityManager.InitializejSLAuthorizationServiceBase(Properties.Settings.Default.jDatabaseConnectionString1);
+            // As on .NET, the host's config may override the project's setting; Mono's settings don't read it.
+            var configured = ConfigurationManager.ConnectionStrings["solbeBex.Service.Properties.Settings.jDatabaseConnectionString1"];
+            jDatabaseSecurityManager.InitializejSLAuthorizationServiceBase(
+                configured != null ? configured.ConnectionString : Properties.Settings.Default.jDatabaseConnectionString1);
         }
 
         public void Run(TextReader input, TextWriter output)

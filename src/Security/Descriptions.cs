@@ -21,14 +21,18 @@ namespace solbeBex.Service.Security
     public class EnumDescription
     {
         [DataMember(Order = 1)]
-        [Column(DbType="NVarChar(250) NOT NULL", CanBeNull=false, IsPrimaryKey=true)]
-        public string ClassName { get; set; }
+        [Column(DbType="UniqueIdentifier NOT NULL", IsPrimaryKey=true, IsDbGenerated=true)]
+        public System.Guid id { get; set; }
 
         [DataMember(Order = 2)]
-        [Column(DbType="SmallInt NOT NULL", IsPrimaryKey=true)]
-        public short Value { get; set; }
+        [Column(DbType="NVarChar(250) NOT NULL", CanBeNull=false)]
+        public string ClassName { get; set; }
 
         [DataMember(Order = 3)]
+        [Column(DbType="SmallInt NOT NULL")]
+        public short Value { get; set; }
+
+        [DataMember(Order = 4)]
         [Column(DbType="NVarChar(250) NOT NULL", CanBeNull=false)]
         public string Description { get; set; }
     }

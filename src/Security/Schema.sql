@@ -31,10 +31,10 @@ CREATE TABLE PermissionDescription (
 );
 
 CREATE TABLE EnumDescription (
+    id CHAR(36) NOT NULL DEFAULT (UUID()) PRIMARY KEY,
     ClassName VARCHAR(250) NOT NULL,
     Value SMALLINT NOT NULL,
-    Description VARCHAR(250) NOT NULL,
-    PRIMARY KEY (ClassName, Value)
+    Description VARCHAR(250) NOT NULL
 );
 
 CREATE TABLE Users (
