@@ -163,7 +163,7 @@ namespace solbeBex.Service
         [OperationContract]
         public bool IsAnonymous() 
         {
-            var cookie = System.Web.HttpContext.Current.Response.Cookies.Get("ValidAccess");
+            var cookie = System.Web.HttpContext.Current.Request.Cookies.Get("ValidAccess");
             if (cookie == null)
                 return false;
             

@@ -67,7 +67,7 @@ namespace solbeBex.Service.Workflow
                 if (desc == null) throw new NotImplementedException(string.Format("Нет описания для Enum {0},{1}", className, val));
                 return desc;
             }
-            catch (Exception)
+            catch (InvalidOperationException)
             {
                 throw new InvalidOperationException(string.Format("Найдено более одного описания для Enum {0},{1}", className, val));
             }

@@ -181,27 +181,28 @@ namespace solbeBex.Service.Workflow.Linq
         }
 
         /// <summary>
-        /// The same sequence is returned for chaining. A lazy source is enumerated again by the
-        /// caller, which reruns it and produces fresh objects that have not had the hook applied.
+        /// The hooked entities are returned for chaining, so a lazy source is run only once.
         /// </summary>
         public static IEnumerable<TEntity> BeforeSending<TEntity>(this IEnumerable<TEntity> entities)
             where TEntity : BaseData
         {
-            foreach (var entity in entities)
+            var hooked = entities.ToList();
+            foreach (var entity in hooked)
             {
                 entity.BeforeSending();
             }
-            return entities;
+            return hooked;
         }
 
         public static IEnumerable<TEntity> AfterReceiving<TEntity>(this IEnumerable<TEntity> entities)
             where TEntity : BaseData
         {
-            foreach (var entity in entities)
+            var hooked = entities.ToList();
+            foreach (var entity in hooked)
             {
                 entity.AfterReceiving();
             }
-            return entities;
+            return hooked;
         }
 
         /// <summary>
@@ -210,21 +211,23 @@ namespace solbeBex.Service.Workflow.Linq
         public static IEnumerable<TEntity> BeforeSendingForAll<TEntity>(this IEnumerable<TEntity> entities)
             where TEntity : class
         {
-            foreach (var entity in entities)
+            var hooked = entities.ToList();
+            foreach (var entity in hooked)
             {
                 entity.SimpleInvokeMethod("BeforeSending");
             }
-            return entities;
+            return hooked;
         }
 
         public static IEnumerable<TEntity> AfterReceivingForAll<TEntity>(this IEnumerable<TEntity> entities)
             where TEntity : class
         {
-            foreach (var entity in entities)
+            var hooked = entities.ToList();
+            foreach (var entity in hooked)
             {
                 entity.SimpleInvokeMethod("AfterReceiving");
             }
-            return entities;
+            return hooked;
         }
 
         /// <summary>

@@ -32,18 +32,15 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
             return (IQueryable<TElement>)CreateQuery(expression);
         }
 
-        /// <summary>
-        /// Execute passes the expression through without visiting it, so rewriting happens only on
-        /// the CreateQuery path.
-        /// </summary>
         public object Execute(Expression expression)
         {
-            return _provider.Execute(expression);
+            _jPropertyVisiter = new jPropertyVisiter();
+            return _provider.Execute(_jPropertyVisiter.Visit(expression));
         }
 
         public TResult Execute<TResult>(Expression expression)
         {
-            return (TResult)_provider.Execute(expression);
+            return (TResult)Execute(expression);
         }
     }
 
