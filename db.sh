@@ -19,8 +19,13 @@ start)
     for _ in $(seq 60); do grep -q Listening "$dir/sqlserver.log" && break; sleep 0.5; done
     ;;
 stop)
-    for pid in "$dir"/*.pid; do [ -f "$pid" ] && kill "$(cat "$pid")" 2>/dev/null; rm -f "$pid"; done
-    sleep 1
+    for file in "$dir"/*.pid; do
+        [ -f "$file" ] || continue
+        pid=$(cat "$file")
+        kill "$pid" 2> /dev/null || true
+        for _ in $(seq 100); do kill -0 "$pid" 2> /dev/null || break; sleep 0.2; done
+        rm -f "$file"
+    done
     ;;
 *)
     echo "usage: $0 start|stop" >&2; exit 2 ;;
