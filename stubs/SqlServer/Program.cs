@@ -366,7 +366,7 @@ namespace SqlServerStandIn
             }
         }
 
-        // Writes COLMETADATA and gives the TDS type and, for the fixed-size types, the size of each column.
+        // Writes COLMETADATA and gives the TDS type of each column with its size, 0 for the PLP types.
         static byte[][] WriteColumns(BinaryWriter w, MySqlDataReader reader)
         {
             var schema = reader.GetSchemaTable();
@@ -389,13 +389,15 @@ namespace SqlServerStandIn
                         break;
                     case TypeCode.Double: columns[i] = new byte[] { 0x6D, 8 }; break;
                     default:
-                        columns[i] = new[] { type == typeof(Guid) ? (byte)0x24 : type == typeof(byte[]) ? (byte)0xA5 : (byte)0xE7, (byte)16 };
+                        if (type == typeof(Guid)) columns[i] = new byte[] { 0x24, 16 };
+                        else columns[i] = new byte[] { (byte)(type == typeof(byte[]) ? 0xA5 : 0xE7), 0 };
                         break;
                 }
                 w.Write(0);
                 w.Write((ushort)0x0001);
-                if (columns[i][0] == 0xA5 || columns[i][0] == 0xE7) w.Write(new byte[] { columns[i][0], 0xFF, 0xFF });
-                else w.Write(columns[i]);
+                w.Write(columns[i][0]);
+                if (columns[i][1] > 0) w.Write(columns[i][1]);
+                else w.Write(ushort.MaxValue);
                 if (columns[i][0] == 0xE7) w.Write(Collation);
                 w.Write(BVarChar(reader.GetName(i)));
             }
@@ -404,7 +406,7 @@ namespace SqlServerStandIn
 
         static void WriteValue(BinaryWriter w, byte[] column, object value)
         {
-            if (column[0] == 0xA5 || column[0] == 0xE7)
+            if (column[1] == 0)
             {
                 // PLP: the whole length, the data in one chunk, then an empty chunk.
                 if (value == DBNull.Value)
