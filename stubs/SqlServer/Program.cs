@@ -4,7 +4,6 @@
 // Usage: mono SqlServer.exe [port, default 1433] [MariaDB port, default 3306]
 using System;
 using System.Collections.Generic;
-using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Net;
