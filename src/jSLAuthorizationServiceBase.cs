@@ -171,9 +171,9 @@ namespace solbeBex.Service
         }
         public static byte[] GetPasswordHash(string password)
         {
-            System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
-
-            byte[] tmp = md5.ComputeHash(System.Text.Encoding.UTF7.GetBytes(password));
+            byte[] tmp;
+            using (System.Security.Cryptography.MD5CryptoServiceProvider md5 = new System.Security.Cryptography.MD5CryptoServiceProvider())
+                tmp = md5.ComputeHash(System.Text.Encoding.UTF7.GetBytes(password));
             byte[] ret = new byte[100];
             tmp.CopyTo(ret, 0);
             return ret;
@@ -234,6 +234,7 @@ namespace solbeBex.Service
         {
             CheckHasPermission(1000, "Нет права {0}");
 
+            if (SuperVisorManager == null) throw SuperVisorManagerNotImplemented();
             return SuperVisorManager.GetRole(id);
         }
 
@@ -242,6 +243,7 @@ namespace solbeBex.Service
         {
             CheckHasPermission(1000, "Нет права {0}");
 
+            if (SuperVisorManager == null) throw SuperVisorManagerNotImplemented();
             return SuperVisorManager.SearchRoles(searchText);
         }
 
@@ -250,6 +252,7 @@ namespace solbeBex.Service
         {
             CheckHasPermission(1000, "Нет права {0}");
 
+            if (SuperVisorManager == null) throw SuperVisorManagerNotImplemented();
             SuperVisorManager.CreateRole(name);
         }
         [OperationContract, FaultContract(typeof(jWorkflowException))]
@@ -257,6 +260,7 @@ namespace solbeBex.Service
         {
             CheckHasPermission(1000, "Нет права {0}");
 
+            if (SuperVisorManager == null) throw SuperVisorManagerNotImplemented();
             SuperVisorManager.DeleteRole(id);
         }
 
@@ -265,6 +269,7 @@ namespace solbeBex.Service
         {
             CheckHasPermission(1000, "Нет права {0}");
 
+            if (SuperVisorManager == null) throw SuperVisorManagerNotImplemented();
             SuperVisorManager.SaveRole(role);
         }
     }

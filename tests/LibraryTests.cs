@@ -25,8 +25,11 @@ namespace solbeBex.Service.Tests
     [Table(Name = "dbo.Role")]
     public class RoleRow
     {
+        public static Expression<Func<RoleRow, string>> TitleExpression = r => r.Name;
+
         [Column(IsPrimaryKey = true)] public Guid id { get; set; }
         [Column] public string Name { get; set; }
+        [jExpressionProperty(null, null)] public string Title { get { return Name; } }
     }
 
     [Table(Name = "dbo.Permission")]
@@ -149,6 +152,8 @@ namespace solbeBex.Service.Tests
                 Assert.Equal(new[] { 7, 1000 }, permissions.Where(p => p.RoleName == name).Select(p => p.Number).OrderBy(n => n).ToArray());
                 Assert.Equal(1000, permissions.Where(p => p.RoleId == role && p.NumberOrNull == 1000).Select(p => p.Number).Single());
                 Assert.Equal(7, permissions.Where(p => p.RoleId == role && p.Twice == 14).Select(p => p.Number).Single());
+                Assert.Equal(7, permissions.Where(p => p.RoleId == role).Where(p => p.Twice == 14).Select(p => p.Number).Single());
+                Assert.Equal(2, permissions.Count(p => p.Role.Title == name));
             }
         }
 
@@ -193,6 +198,7 @@ namespace solbeBex.Service.Tests
             ServerHelper.RemoveCookie("kept");
             Assert.Null(context.Request.Cookies.Get("kept"));
             Assert.True(context.Response.Cookies["kept"].Expires < DateTime.Now);
+            ServerHelper.RemoveCookie("missing");
         }
 
         [Fact]

@@ -39,6 +39,7 @@ namespace solbeBex.Service.Tests
             Assert.Contains("<Login>" + login + "</Login>", _host.Request("GetCurrentUser"));
             Assert.Equal("OK", _host.Request("Logout"));
             Assert.Contains("i:nil=\"true\"", _host.Request("GetUserName"));
+            Assert.EndsWith("/Arrays\" />", _host.Request("GetPermissionSet"));
             Assert.Equal("Fault: Cannot access current user information while he's logged off", _host.Request("GetCurrentUser"));
         }
 

@@ -145,6 +145,10 @@ namespace solbeBex.Service.Tests
             circle.BaseRoles = new[] { saved };
             Assert.Equal("Невозможно сохранить роль, так как найдена циркулирующая ссылка. Для устранения конфликта необходимо исключить роль: renamed",
                 Fault(() => _manager.SaveRole(circle)));
+
+            var name = "new " + Guid.NewGuid();
+            _manager.SaveRole(new Role { Name = name, PermissionCash = new PermissionDescription[0], BaseRoles = new Role[0] });
+            Assert.Equal(name, _manager.SearchRoles(name).Single().Name);
         }
 
         [Fact]

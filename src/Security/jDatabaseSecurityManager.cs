@@ -102,7 +102,7 @@ namespace solbeBex.Service.Security
         {
             using (var db = new SecurityDatabaseDataContext(_connectionString))
             {
-                var user = db.Users.GetOneOrNull(userName, "Login");
+                var user = userName == null ? null : db.Users.GetOneOrNull(userName, "Login");
                 if (user == null) return new int[0] {};
                 return user.GetPermissionSet();
             }
@@ -131,8 +131,8 @@ namespace solbeBex.Service.Security
             using (var db = new SecurityDatabaseDataContext(_connectionString))
             {
                 var role = db.Roles.GetOneOrjWorkflowException(roleId, "Роль","","id");
-                var allPerm = role.GetAllRoles().SelectMany(r => r.Permissions).Distinct();
-                return allPerm.Select(p => db.PermissionDescriptions.GetOne(p.PermissionNumber,"Permission")).ToArray();
+                var allPerm = role.GetAllRoles().SelectMany(r => r.Permissions).Select(p => p.PermissionNumber).Distinct();
+                return allPerm.Select(p => db.PermissionDescriptions.GetOne(p,"Permission")).ToArray();
             }
         }
 
@@ -182,6 +182,7 @@ namespace solbeBex.Service.Security
             using (var db = new SecurityDatabaseDataContext(_connectionString))
             {
                 var target = role.id == Guid.Empty ? new Role() : db.Roles.GetOneOrjWorkflowException(role.id, "Роль", role.Name,"id");
+                if (role.id == Guid.Empty) db.Roles.InsertOnSubmit(target);
                 target.Name = role.Name;
 
                 foreach (var baserole in role.BaseRoles)

@@ -24,14 +24,14 @@ namespace solbeBex.Service.Workflow
         }
         public static byte[] ConvertImageToPng(this byte[] source)
         {
-            Bitmap bmp = source.ToBitmap();
-            return source.ConvertImageToPng(bmp.Width, bmp.Height);
+            using (Bitmap bmp = source.ToBitmap())
+                return source.ConvertImageToPng(bmp.Width, bmp.Height);
         }
         public static byte[] ConvertImageToPng(this byte[] source, int width, int height)
         {
-            Bitmap bmp = source.ToBitmap();
-            Bitmap bmpNew = new Bitmap(bmp, width, height);
-            return bmpNew.ToByteArray();
+            using (Bitmap bmp = source.ToBitmap())
+            using (Bitmap bmpNew = new Bitmap(bmp, width, height))
+                return bmpNew.ToByteArray();
         }
         public static byte[] ToByteArray(this Bitmap bitmap)
         {
@@ -44,9 +44,9 @@ namespace solbeBex.Service.Workflow
         }
         public static Bitmap ToBitmap(this byte[] bs)
         {
+            // The stream stays open: the bitmap reads from it for as long as it lives.
             MemoryStream ms = new MemoryStream(bs);
             Bitmap bmp = new System.Drawing.Bitmap(ms);
-            ms.Close();
             return bmp;
         }
         public static string CurrentWebApplicationPhysycalPath
@@ -88,7 +88,7 @@ namespace solbeBex.Service.Workflow
         }
         public static void RemoveCookie(string name)
         {
-            HttpCookie cookie = HttpContext.Current.Request.Cookies.Get(name);
+            HttpCookie cookie = HttpContext.Current.Request.Cookies.Get(name) ?? new HttpCookie(name);
             cookie.Expires = DateTime.Now.AddDays(-1);
             HttpContext.Current.Request.Cookies.Remove(name);
             HttpContext.Current.Response.Cookies.Add(cookie);

@@ -9,8 +9,12 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
     {
         public static object GetValue(object entity, LambdaExpression lambdaExpression)
         {
-            if (!_delegateCashe.ContainsKey(lambdaExpression)) { _delegateCashe.Add(lambdaExpression, lambdaExpression.Compile()); }
-            var del = _delegateCashe[lambdaExpression];
+            Delegate del;
+            lock (_delegateCashe)
+            {
+                if (!_delegateCashe.ContainsKey(lambdaExpression)) { _delegateCashe.Add(lambdaExpression, lambdaExpression.Compile()); }
+                del = _delegateCashe[lambdaExpression];
+            }
             var obj = del.DynamicInvoke(entity);
             return obj;
         }

@@ -29,7 +29,8 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
 
         public IQueryable<TElement> CreateQuery<TElement>(Expression expression)
         {
-            return (IQueryable<TElement>)CreateQuery(expression);
+            // Wrapped again, so that operators chained onto the result are rewritten too.
+            return new jPropertyQueryable<TElement>((IQueryable<TElement>)CreateQuery(expression));
         }
 
         public object Execute(Expression expression)
@@ -83,10 +84,10 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
                 }
 
                 LambdaExpression lambdaExpression = memberInfo.GetLambdaExpressionFromjProperty();
-                // The lambda's parameter is swapped for the member's owner. That owner must be a
-                // ParameterExpression or the cast throws.
+                // The lambda's parameter is swapped for the member's owner, a parameter or a
+                // navigation member.
                 var replaceParameterVisitor = new ReplaceParameterVisitor(lambdaExpression.Parameters[0],
-                                                                          (ParameterExpression)node.Expression);
+                                                                          node.Expression);
                 Expression body = lambdaExpression.Body;
                 body = replaceParameterVisitor.Visit(body);
                 // Visited again so that jProperties inside the inlined body are expanded too.
@@ -110,10 +111,10 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
 
     public class ReplaceParameterVisitor : ExpressionVisitor
     {
-        private readonly ParameterExpression _newExpression;
+        private readonly Expression _newExpression;
         private readonly ParameterExpression _oldParameter;
 
-        public ReplaceParameterVisitor(ParameterExpression oldParameter, ParameterExpression newExpression)
+        public ReplaceParameterVisitor(ParameterExpression oldParameter, Expression newExpression)
         {
             _newExpression = newExpression;
             _oldParameter = oldParameter;

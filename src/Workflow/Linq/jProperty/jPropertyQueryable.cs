@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 
 namespace solbeBex.Service.Workflow.Linq.jProperty
 {
-    public class jPropertyQueryable<T> : IQueryable<T>
+    public class jPropertyQueryable<T> : IOrderedQueryable<T>
     {
         private readonly IQueryable<T> _queryable;
         private readonly IQueryProvider _jPropertyProvider;
