@@ -76,8 +76,7 @@ namespace solbeBex.Service
             var user = _securityManager.AuthorizeByCode(code);
             if (user != null)
             {
-                string userName = user.Login;
-                AuthorizeUser(userName);
+                AuthorizeUser(user.Login);
             }
         }
         protected void AuthorizeUser(string userName)

@@ -70,8 +70,7 @@ namespace solbeBex.Service.Security
                 }
                 if (!u.IsEnabled) jWorkflowException.ThrowNew("Ваш аккаунт заблокирован. Обратитесь к администратору.");
 
-                var id = Guid.NewGuid();
-                u.RemeberCode = id;
+                u.RemeberCode = Guid.NewGuid();
                 db.SubmitChanges();
                 db.Refresh(RefreshMode.OverwriteCurrentValues, u);
 
@@ -112,8 +111,7 @@ namespace solbeBex.Service.Security
         {
             using (var db = new SecurityDatabaseDataContext(_connectionString))
             {
-                var user = db.Users.GetOneOrjWorkflowException(login, "Пользователь", login,"Login");
-                return user;
+                return db.Users.GetOneOrjWorkflowException(login, "Пользователь", login,"Login");
             }
         }
 

@@ -46,8 +46,7 @@ namespace solbeBex.Service.Workflow
         {
             // The stream stays open: the bitmap reads from it for as long as it lives.
             MemoryStream ms = new MemoryStream(bs);
-            Bitmap bmp = new System.Drawing.Bitmap(ms);
-            return bmp;
+            return new Bitmap(ms);
         }
         public static string CurrentWebApplicationPhysycalPath
         {

@@ -40,16 +40,14 @@ namespace solbeBex.Service.Workflow
         public static Role[] GetAllRoles(this Role role)
         {
             var baseRoles = role.RoleInherits1.Select(inh => inh.ParentRole);
-            var arr = baseRoles.Aggregate(new Role[] { role }, (current, baseRole) => current.Concat(baseRole.GetAllRoles()).ToArray());
-            return arr;
+            return baseRoles.Aggregate(new Role[] { role }, (current, baseRole) => current.Concat(baseRole.GetAllRoles()).ToArray());
         }
 
         public static User GetUserByLoginAndPwdOrNull(this Table<User> users, string login, string pwd)
         {
             try
             {
-                var u = users.SingleOrDefault(user => user.Login == login && user.Password == jSLAuthorizationServiceBase.GetPasswordHash(pwd));
-                return u;
+                return users.SingleOrDefault(user => user.Login == login && user.Password == jSLAuthorizationServiceBase.GetPasswordHash(pwd));
             }
             catch (InvalidOperationException)
             {

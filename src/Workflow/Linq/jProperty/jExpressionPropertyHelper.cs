@@ -15,8 +15,7 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
                 if (!_delegateCashe.ContainsKey(lambdaExpression)) { _delegateCashe.Add(lambdaExpression, lambdaExpression.Compile()); }
                 del = _delegateCashe[lambdaExpression];
             }
-            var obj = del.DynamicInvoke(entity);
-            return obj;
+            return del.DynamicInvoke(entity);
         }
 
         public static jExpressionPropertyAttribute GetjExpressionPropertyAttribute(this MemberInfo memberInfo)
@@ -24,8 +23,7 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
             var attributes = memberInfo.GetCustomAttributes(typeof (jExpressionPropertyAttribute), true);
             if (attributes.Length == 0) return null;
 
-            var attribute = (jExpressionPropertyAttribute)attributes[0];
-            return attribute;
+            return (jExpressionPropertyAttribute)attributes[0];
         }
 
         public static LambdaExpression GetLambdaExpressionFromjProperty(this MemberInfo memberInfo)

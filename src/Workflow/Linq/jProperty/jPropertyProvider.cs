@@ -23,8 +23,7 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
             // A new visitor is made per call, so no state carries over between queries.
             _jPropertyVisiter = new jPropertyVisiter();
             expression = _jPropertyVisiter.Visit(expression);
-            var result = _provider.CreateQuery(expression);
-            return result;
+            return _provider.CreateQuery(expression);
         }
 
         public IQueryable<TElement> CreateQuery<TElement>(Expression expression)
@@ -58,9 +57,8 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
             jExpressionPropertyAttribute attribute = memberInfo.GetjExpressionPropertyAttribute();
             if (attribute != null)
             {
-                jExpressionPropertyAttribute jAttribute = attribute;
-                string propertyName = jAttribute.PropertyName;
-                string subPropertyName = jAttribute.SubPropertyName;
+                string propertyName = attribute.PropertyName;
+                string subPropertyName = attribute.SubPropertyName;
                 if (propertyName != null)
                 {
                     // Redirects to the stored property named in the attribute, optionally one
