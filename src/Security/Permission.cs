@@ -15,7 +15,7 @@ namespace solbeBex.Service.Security
         
         private System.Guid _id;
         
-        private int _Permission1;
+        private int _PermissionNumber;
         
         private System.Guid _RoleId;
         
@@ -46,20 +46,20 @@ namespace solbeBex.Service.Security
             }
         }
         
-        [global::System.Data.Linq.Mapping.ColumnAttribute(Name="Permission", Storage="_Permission1", DbType="Int NOT NULL")]
+        [global::System.Data.Linq.Mapping.ColumnAttribute(Name="Permission", Storage="_PermissionNumber", DbType="Int NOT NULL")]
         [DataMember(Order = 2)]
         public int PermissionNumber
         {
             get
             {
-                return this._Permission1;
+                return this._PermissionNumber;
             }
             set
             {
-                if ((this._Permission1 != value))
+                if ((this._PermissionNumber != value))
                 {
                     this.SendPropertyChanging();
-                    this._Permission1 = value;
+                    this._PermissionNumber = value;
                     this.SendPropertyChanged("PermissionNumber");
                 }
             }

@@ -19,9 +19,9 @@ namespace solbeBex.Service.Security
         
         private System.Guid _ChildRoleId;
         
-        private EntityRef<Role> _Role;
+        private EntityRef<Role> _ParentRole;
         
-        private EntityRef<Role> _Role1;
+        private EntityRef<Role> _ChildRole;
 
         
         public RoleInherit()
@@ -60,7 +60,7 @@ namespace solbeBex.Service.Security
             {
                 if ((this._ParentRoleId != value))
                 {
-                    if (this._Role.HasLoadedOrAssignedValue)
+                    if (this._ParentRole.HasLoadedOrAssignedValue)
                     {
                         throw new System.Data.Linq.ForeignKeyReferenceAlreadyHasValueException();
                     }
@@ -83,7 +83,7 @@ namespace solbeBex.Service.Security
             {
                 if ((this._ChildRoleId != value))
                 {
-                    if (this._Role1.HasLoadedOrAssignedValue)
+                    if (this._ChildRole.HasLoadedOrAssignedValue)
                     {
                         throw new System.Data.Linq.ForeignKeyReferenceAlreadyHasValueException();
                     }
@@ -94,26 +94,26 @@ namespace solbeBex.Service.Security
             }
         }
         
-        [global::System.Data.Linq.Mapping.AssociationAttribute(Name="Role_RoleInherit", Storage="_Role", ThisKey="ParentRoleId", OtherKey="id", IsForeignKey=true)]
+        [global::System.Data.Linq.Mapping.AssociationAttribute(Name="Role_RoleInherit", Storage="_ParentRole", ThisKey="ParentRoleId", OtherKey="id", IsForeignKey=true)]
         public Role ParentRole
         {
             get
             {
-                return this._Role.Entity;
+                return this._ParentRole.Entity;
             }
             set
             {
-                Role previousValue = this._Role.Entity;
+                Role previousValue = this._ParentRole.Entity;
                 if (((previousValue != value) 
-                            || (this._Role.HasLoadedOrAssignedValue == false)))
+                            || (this._ParentRole.HasLoadedOrAssignedValue == false)))
                 {
                     this.SendPropertyChanging();
                     if ((previousValue != null))
                     {
-                        this._Role.Entity = null;
+                        this._ParentRole.Entity = null;
                         previousValue.RoleInherits.Remove(this);
                     }
-                    this._Role.Entity = value;
+                    this._ParentRole.Entity = value;
                     if ((value != null))
                     {
                         value.RoleInherits.Add(this);
@@ -128,26 +128,26 @@ namespace solbeBex.Service.Security
             }
         }
         
-        [global::System.Data.Linq.Mapping.AssociationAttribute(Name="Role_RoleInherit1", Storage="_Role1", ThisKey="ChildRoleId", OtherKey="id", IsForeignKey=true)]
+        [global::System.Data.Linq.Mapping.AssociationAttribute(Name="Role_RoleInherit1", Storage="_ChildRole", ThisKey="ChildRoleId", OtherKey="id", IsForeignKey=true)]
         public Role ChildRole
         {
             get
             {
-                return this._Role1.Entity;
+                return this._ChildRole.Entity;
             }
             set
             {
-                Role previousValue = this._Role1.Entity;
+                Role previousValue = this._ChildRole.Entity;
                 if (((previousValue != value) 
-                            || (this._Role1.HasLoadedOrAssignedValue == false)))
+                            || (this._ChildRole.HasLoadedOrAssignedValue == false)))
                 {
                     this.SendPropertyChanging();
                     if ((previousValue != null))
                     {
-                        this._Role1.Entity = null;
+                        this._ChildRole.Entity = null;
                         previousValue.RoleInherits1.Remove(this);
                     }
-                    this._Role1.Entity = value;
+                    this._ChildRole.Entity = value;
                     if ((value != null))
                     {
                         value.RoleInherits1.Add(this);
@@ -184,8 +184,8 @@ namespace solbeBex.Service.Security
 
         private void Initialize()
         {
-            this._Role = default(EntityRef<Role>);
-            this._Role1 = default(EntityRef<Role>);
+            this._ParentRole = default(EntityRef<Role>);
+            this._ChildRole = default(EntityRef<Role>);
         }
 
         [global::System.Runtime.Serialization.OnDeserializingAttribute()]
