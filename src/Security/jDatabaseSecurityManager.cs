@@ -185,8 +185,8 @@ namespace solbeBex.Service.Security
 
                 foreach (var baserole in role.BaseRoles)
                 {
-                    var tbr = db.Roles.GetOneOrjWorkflowException(baserole.id, "Роль", baserole.Name, "id");
-                    var all = tbr.GetAllRoles();
+                    var targetBaseRole = db.Roles.GetOneOrjWorkflowException(baserole.id, "Роль", baserole.Name, "id");
+                    var all = targetBaseRole.GetAllRoles();
                     if (all.Any(r => r.id == role.id)) jWorkflowException.ThrowNew("Невозможно сохранить роль, так как найдена циркулирующая ссылка. Для устранения конфликта необходимо исключить роль: " + baserole.Name);
                 }
 

@@ -10,10 +10,10 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
         public static object GetValue(object entity, LambdaExpression lambdaExpression)
         {
             Delegate del;
-            lock (_delegateCashe)
+            lock (_delegateCache)
             {
-                if (!_delegateCashe.ContainsKey(lambdaExpression)) { _delegateCashe.Add(lambdaExpression, lambdaExpression.Compile()); }
-                del = _delegateCashe[lambdaExpression];
+                if (!_delegateCache.ContainsKey(lambdaExpression)) { _delegateCache.Add(lambdaExpression, lambdaExpression.Compile()); }
+                del = _delegateCache[lambdaExpression];
             }
             return del.DynamicInvoke(entity);
         }
@@ -29,11 +29,11 @@ namespace solbeBex.Service.Workflow.Linq.jProperty
         public static LambdaExpression GetLambdaExpressionFromjProperty(this MemberInfo memberInfo)
         {
             var type = memberInfo.DeclaringType;
-            var filedName = string.Format("{0}Expression", memberInfo.Name);
-            var field = type.GetField(filedName, BindingFlags.Public | BindingFlags.Static);
+            var fieldName = string.Format("{0}Expression", memberInfo.Name);
+            var field = type.GetField(fieldName, BindingFlags.Public | BindingFlags.Static);
             return (LambdaExpression) field.GetValue(null);
         }
 
-        private static readonly Dictionary<LambdaExpression, Delegate> _delegateCashe = new Dictionary<LambdaExpression, Delegate>();
+        private static readonly Dictionary<LambdaExpression, Delegate> _delegateCache = new Dictionary<LambdaExpression, Delegate>();
     }
 }
